@@ -41,7 +41,7 @@ namespace UnityWatchdog2
                     Log.WriteToFile("Unity Not Running so trying to start Unity...");
                     StartUnity();
                 }
-                else if (!Uptime.IsUnityRunning())
+                else if (Process.GetProcessesByName(OldWatchdogProcessID).Length == 0 && !Uptime.IsUnityRunning())
                 {
                     Log.WriteToFile("Uptime Timestamp shows Unity is not running!");
                     // The lock keeps stop and start paired if the constructor's direct call and a
