@@ -46,7 +46,7 @@ namespace UnityWatchdog2
                 // timestamp gives negative parts and counts as running.
                 if (ts_now_LastLog.Hours > 0 || ts_now_LastLog.Minutes >= OFF_TIME) //some minutes passed
                 {
-                    Log.WriteToFile("Uptime. Unity Not Running. Minutes OFF: " + ts_now_LastLog.Minutes);
+                    Log.WriteToFile("Uptime. Unity Not Running. Minutes OFF: " + (int)ts_now_LastLog.TotalMinutes);
                     return false;
                 }
             }

@@ -127,8 +127,12 @@ namespace UnityWatchdog2
                 Process[] processlist = Process.GetProcessesByName(ProcessID);
                 if (processlist.Length > 0)
                 {
-                    // Only the first matching process is killed; any others keep running.
-                    processlist[0].Kill();
+                    // Every matching process is killed and waited for, so the new start meets none.
+                    foreach (Process process in processlist)
+                    {
+                        process.Kill();
+                        process.WaitForExit();
+                    }
                     Log.WriteToFile("Terminated Unity process!");
                 }
             }
