@@ -64,7 +64,7 @@ namespace UnityWatchdog2
             {
                 DateTime now = DateTime.Now;
 
-                return now.Subtract(timestampFileDT); ;
+                return now.Subtract(timestampFileDT);
             }
             catch (Exception excp)
             {
