@@ -11,8 +11,8 @@ namespace UnityWatchdog2
         private string _unityPath = "";
         public int WatchDogInterval = 60; //seconds
 
-        public static readonly string ProcessID = "Unity";
-        public static readonly string OldWatchdogProcessID = "UnityWatchdog";
+        public static readonly string ProcessName = "Unity";
+        public static readonly string OldWatchdogProcessName = "UnityWatchdog";
 
         private object _lock = new object();
 
@@ -41,7 +41,7 @@ namespace UnityWatchdog2
                     Log.WriteToFile("Unity Not Running so trying to start Unity...");
                     StartUnity();
                 }
-                else if (Process.GetProcessesByName(OldWatchdogProcessID).Length == 0 && !Uptime.IsUnityRunning())
+                else if (Process.GetProcessesByName(OldWatchdogProcessName).Length == 0 && !Uptime.IsUnityRunning())
                 {
                     Log.WriteToFile("Uptime Timestamp shows Unity is not running!");
                     // The lock keeps stop and start paired if the constructor's direct call and a
@@ -67,10 +67,10 @@ namespace UnityWatchdog2
         {
             try
             {
-                Process[] processlist = Process.GetProcessesByName(ProcessID);
+                Process[] processlist = Process.GetProcessesByName(ProcessName);
 
                 //check for old watchdog
-                Process[] oldUnityWatchdogprocesslist = Process.GetProcessesByName(OldWatchdogProcessID);
+                Process[] oldUnityWatchdogprocesslist = Process.GetProcessesByName(OldWatchdogProcessName);
                 // While the old watchdog process exists this reports running, leaving restarts to
                 // it.
                 if (oldUnityWatchdogprocesslist.Length > 0)
@@ -124,7 +124,7 @@ namespace UnityWatchdog2
         {
             try
             {
-                Process[] processlist = Process.GetProcessesByName(ProcessID);
+                Process[] processlist = Process.GetProcessesByName(ProcessName);
                 if (processlist.Length > 0)
                 {
                     // Every matching process is killed and waited for, so the new start meets none.

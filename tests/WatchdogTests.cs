@@ -15,7 +15,7 @@ namespace UnityWatchdog2.Tests
     public class WatchdogTests : IDisposable
     {
         private const string HeartbeatFile = @"C:\ADXBA\Unity\unit_uptime\timestampLog.txt";
-        private static readonly string[] Names = { Watchdog.ProcessID, Watchdog.OldWatchdogProcessID };
+        private static readonly string[] Names = { Watchdog.ProcessName, Watchdog.OldWatchdogProcessName };
 
         private readonly string _repoFolder = Directory.GetCurrentDirectory();
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "watchdog-" + Guid.NewGuid().ToString("N"));
@@ -47,7 +47,7 @@ namespace UnityWatchdog2.Tests
                 Assert.Contains("--------- Watchdog2 Started -------------", log);
                 Assert.Contains("Arguments passed: " + _unityPath, log);
                 Assert.Contains("Unity Not Running so trying to start Unity...", log);
-                Assert.Single(Started(Watchdog.ProcessID));
+                Assert.Single(Started(Watchdog.ProcessName));
 
                 // Ended while the program, its parent, still runs, so that it reaps the process.
                 EndStarted();
@@ -66,7 +66,7 @@ namespace UnityWatchdog2.Tests
             string log = ProgramLog();
             Assert.Contains("--------- Watchdog2 Started -------------", log);
             Assert.DoesNotContain("Watchdog Initialized", log);
-            Assert.Empty(Started(Watchdog.ProcessID));
+            Assert.Empty(Started(Watchdog.ProcessName));
         }
 
         [Fact]
@@ -76,47 +76,47 @@ namespace UnityWatchdog2.Tests
             new Watchdog(Path.Combine(_folder, "missing"));
 
             Assert.Contains("Unable to Start Unity. Exception: ", File.ReadAllText(Log.fullFilePath));
-            Assert.Empty(Started(Watchdog.ProcessID));
+            Assert.Empty(Started(Watchdog.ProcessName));
         }
 
         [Fact]
         public void HungUnityIsKilledAndStartedAnew()
         {
-            using (Process hung = StartNamed(Watchdog.ProcessID))
+            using (Process hung = StartNamed(Watchdog.ProcessName))
             {
                 WriteHeartbeat(DateTime.Now.AddMinutes(-6));
                 Log.Init("test");
                 new Watchdog(_unityPath);
 
                 Assert.True(hung.WaitForExit(10000));
-                Assert.Contains(Started(Watchdog.ProcessID), p => p.Id != hung.Id);
+                Assert.Contains(Started(Watchdog.ProcessName), p => p.Id != hung.Id);
             }
         }
 
         [Fact]
         public void WellUnityIsLeftRunning()
         {
-            using (Process well = StartNamed(Watchdog.ProcessID))
+            using (Process well = StartNamed(Watchdog.ProcessName))
             {
                 WriteHeartbeat(DateTime.Now);
                 Log.Init("test");
                 new Watchdog(_unityPath);
 
                 Assert.False(well.WaitForExit(500));
-                Assert.Equal(new[] { well.Id }, Started(Watchdog.ProcessID).Select(p => p.Id));
+                Assert.Equal(new[] { well.Id }, Started(Watchdog.ProcessName).Select(p => p.Id));
             }
         }
 
         [Fact]
         public void OlderWatchdogIsLeftToWork()
         {
-            using (StartNamed(Watchdog.OldWatchdogProcessID))
+            using (StartNamed(Watchdog.OldWatchdogProcessName))
             {
                 Log.Init("test");
                 new Watchdog(_unityPath);
 
                 Thread.Sleep(500);
-                Assert.Empty(Started(Watchdog.ProcessID));
+                Assert.Empty(Started(Watchdog.ProcessName));
             }
         }
 
