@@ -18,8 +18,8 @@ namespace UnityWatchdog2
         }
 
         /// <summary>
-        /// Returns false only when the heartbeat is at least OFF_TIME minutes old; any exception
-        /// reports true so a read error never triggers a restart.
+        /// Returns false only when the heartbeat is at least OFF_TIME minutes old; an exception here
+        /// reports true. A heartbeat that cannot be read counts as very old (see ReadTimeStampFile).
         /// </summary>
         public static bool IsUnityRunning()
         {
